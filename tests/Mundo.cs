@@ -40,12 +40,14 @@ internal sealed class Mundo : IDisposable
 
 internal sealed class Jogador : IDisposable
 {
+    public readonly string nome;
     private readonly Process processo;
     private readonly StringBuilder saida = new StringBuilder();
     private int lido;
 
     public Jogador(string pasta, string nome, string bolsa, int porta)
     {
+        this.nome = nome;
         ProcessStartInfo inicio = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (string argumento in new[] { Host(), "--name", nome, "--bag", bolsa, "--dir", pasta, "--port", porta.ToString() }) inicio.ArgumentList.Add(argumento);
         processo = Process.Start(inicio);
@@ -88,9 +90,9 @@ internal sealed class Jogador : IDisposable
         return Esperar(esperado);
     }
 
-    public string Esperar(string texto)
+    public string Esperar(string texto, int segundos = 20)
     {
-        DateTime limite = DateTime.UtcNow.AddSeconds(20);
+        DateTime limite = DateTime.UtcNow.AddSeconds(segundos);
         lock (saida)
         {
             while (true)
@@ -107,6 +109,26 @@ internal sealed class Jogador : IDisposable
                 Monitor.Wait(saida, resta);
             }
         }
+    }
+
+    // Lets the players see each other, opens the window, picks the player and the stake, and challenges.
+    public void Desafiar(string alvo, params string[] aposta)
+    {
+        Digitar("wait 1.5");
+        Digitar("key F8");
+        Digitar("click " + alvo);
+        foreach (string clique in aposta) Digitar("click " + clique);
+        Digitar("click Challenge to a 1v1", "Challenge sent to " + alvo + ".");
+    }
+
+    // This player challenges the other, who accepts with his stake: both are in the fight.
+    public void Rinha(Jogador outro, string aposta, string apostaOutro)
+    {
+        Desafiar(outro.nome, aposta);
+        outro.Esperar(nome + " challenged you to a 1v1.");
+        outro.Digitar("click " + apostaOutro);
+        outro.Digitar("click Accept and bet", "Fight on against " + nome + ".");
+        Esperar("Fight on against " + outro.nome + ".");
     }
 
     public void Bolsa(string esperado)
