@@ -97,6 +97,7 @@ public class ZNet
     private readonly int primeira;
     private readonly Dictionary<int, Player> outros = new Dictionary<int, Player>();
     private readonly Dictionary<int, float> vistos = new Dictionary<int, float>();
+    private readonly byte[] buffer = new byte[65536];
     private float proximaPresenca;
 
     public ZNet(int firstPort)
@@ -144,7 +145,6 @@ public class ZNet
                 escritor.Write(eu.IsPVPEnabled());
             });
         }
-        byte[] buffer = new byte[65536];
         while (socket.Available > 0)
         {
             EndPoint de = new IPEndPoint(IPAddress.Loopback, 0);

@@ -23,9 +23,13 @@ public class Character : MonoBehaviour
             ZNet.instance.EnviarGolpe(vitima, hit);
             return;
         }
-        Player atacante = Player.GetAllPlayers().Find(jogador => jogador.GetZDOID() == hit.m_attacker);
-        if (hit.m_attacker != new ZDOID())
+        if (hit.m_attacker == new ZDOID())
         {
+            System.Console.WriteLine("You took " + hit.m_damage + " damage.");
+        }
+        else
+        {
+            Player atacante = Player.GetAllPlayers().Find(jogador => jogador.GetZDOID() == hit.m_attacker);
             string nome = atacante == null ? "someone" : atacante.GetPlayerName();
             if (atacante == null || !atacante.IsPVPEnabled() || !vitima.IsPVPEnabled())
             {
@@ -33,10 +37,6 @@ public class Character : MonoBehaviour
                 return;
             }
             System.Console.WriteLine(nome + " hit you for " + hit.m_damage + ".");
-        }
-        else
-        {
-            System.Console.WriteLine("You took " + hit.m_damage + " damage.");
         }
         m_health -= hit.m_damage;
         System.Console.WriteLine("Health " + m_health + "/" + m_maxHealth + ".");
@@ -49,11 +49,11 @@ public class Player : Character
 
     private static readonly List<Player> s_players = new List<Player>();
 
-    public string m_name;
-    public long m_playerID;
-    public ZDOID m_zdoid;
-    public bool m_pvp;
-    public int m_porta;
+    internal string m_name;
+    internal long m_playerID;
+    internal ZDOID m_zdoid;
+    internal bool m_pvp;
+    internal int m_porta;
     private readonly Inventory m_inventory = new Inventory();
 
     public Player(string name, long playerID, ZDOID zdoid)

@@ -234,7 +234,7 @@ public static class Programa
     {
         List<ItemDrop.ItemData> itens = new List<ItemDrop.ItemData>(eu.GetInventory().GetAllItems());
         itens.Sort((a, b) => (a.m_gridPos.y * 8 + a.m_gridPos.x).CompareTo(b.m_gridPos.y * 8 + b.m_gridPos.x));
-        System.Console.WriteLine("Health " + eu.m_health + "/" + eu.m_maxHealth + ", PvP " + (eu.IsPVPEnabled() ? "on" : "off") + ", cursor " + (ZCursor.LockState == CursorLockMode.Locked ? "locked" : "free") + ".");
+        System.Console.WriteLine("Health " + eu.m_health + "/" + eu.m_maxHealth + ", PvP " + (eu.IsPVPEnabled() ? "on" : "off") + ", cursor " + (ZCursor.LockState == CursorLockMode.None && ZCursor.Visible ? "free" : "locked") + ".");
         System.Console.WriteLine("Bag: " + string.Join(", ", itens.ConvertAll(Rotulo)));
     }
 

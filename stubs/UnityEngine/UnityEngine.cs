@@ -55,9 +55,6 @@ namespace UnityEngine
 
     public struct Vector2
     {
-        public float x;
-        public float y;
-
         public static Vector2 zero => new Vector2();
     }
 
@@ -107,8 +104,7 @@ namespace UnityEngine
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public enum EventType
