@@ -112,17 +112,17 @@ public class ObjectDB
 {
     public static ObjectDB instance;
 
-    // Prefab name, English name, stack size; the token is $item_ and the prefab name in lower case.
+    // Prefab name, token, English name, stack size.
     internal static readonly string[,] Tabela =
     {
-        { "Amber", "Amber", "20" },
-        { "AmberPearl", "Amber pearl", "20" },
-        { "Ruby", "Ruby", "20" },
-        { "Silver", "Silver", "30" },
-        { "SilverNecklace", "Silver necklace", "30" },
-        { "Coins", "Coins", "999" },
-        { "Sword", "Sword", "1" },
-        { "Wood", "Wood", "50" },
+        { "Amber", "$item_amber", "Amber", "20" },
+        { "AmberPearl", "$item_amberpearl", "Amber pearl", "20" },
+        { "Ruby", "$item_ruby", "Ruby", "20" },
+        { "Silver", "$item_silver", "Silver", "30" },
+        { "SilverNecklace", "$item_silvernecklace", "Silver necklace", "30" },
+        { "Coins", "$item_coins", "Coins", "999" },
+        { "Sword", "$item_sword", "Sword", "1" },
+        { "Wood", "$item_wood", "Wood", "50" },
     };
 
     private readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
@@ -136,7 +136,7 @@ public class ObjectDB
             drop.m_itemData = new ItemDrop.ItemData
             {
                 m_dropPrefab = prefab,
-                m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + Tabela[i, 0].ToLowerInvariant(), m_maxStackSize = int.Parse(Tabela[i, 2]) }
+                m_shared = new ItemDrop.ItemData.SharedData { m_name = Tabela[i, 1], m_maxStackSize = int.Parse(Tabela[i, 3]) }
             };
             prefabs[prefab.name] = prefab;
         }
@@ -156,7 +156,7 @@ public class Localization
     {
         for (int i = 0; i < ObjectDB.Tabela.GetLength(0); i++)
         {
-            if (text == "$item_" + ObjectDB.Tabela[i, 0].ToLowerInvariant()) return ObjectDB.Tabela[i, 1];
+            if (text == ObjectDB.Tabela[i, 1]) return ObjectDB.Tabela[i, 2];
         }
         return text;
     }
