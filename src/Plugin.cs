@@ -540,6 +540,8 @@ public class Plugin : BaseUnityPlugin
             long meuId = Player.m_localPlayer.GetPlayerID();
             if (deId == meuId) return;
             if (alvoNome != Player.m_localPlayer.GetPlayerName()) return;
+            Player de = Player.GetAllPlayers().Find(p => p != null && p.GetZDOID().UserID == remetente);
+            if (de == null || de.GetPlayerID() != deId || de.GetPlayerName() != deNome) return;
 
             if (verbo == "desafio") ReceberDesafio(id, deId, deNome, alvoUser, alvoZid, aposta);
             else if (verbo == "aceitar") ReceberAceite(id, deId, deNome, aposta);

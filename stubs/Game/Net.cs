@@ -190,9 +190,10 @@ public class ZNet
         }
         else if (tipo == Chamada)
         {
-            long remetente = leitor.ReadInt64();
             string metodo = leitor.ReadString();
             byte[] dados = leitor.ReadBytes(leitor.ReadInt32());
+            // The sender is the peer heard on that port (its character's UserID), not what the call says.
+            long remetente = outros.TryGetValue(de, out Player quem) ? quem.GetZDOID().UserID : 0L;
             ZRoutedRpc.instance.Receber(remetente, metodo, new ZPackage(dados));
         }
         else if (tipo == Golpe)
@@ -209,7 +210,6 @@ public class ZNet
         byte[] dados = pkg.GetArray();
         Enviar(Chamada, Todos(), escritor =>
         {
-            escritor.Write(Player.m_localPlayer.GetPlayerID());
             escritor.Write(metodo);
             escritor.Write(dados.Length);
             escritor.Write(dados);
