@@ -462,10 +462,7 @@ public class Plugin : BaseUnityPlugin
     private void CancelarEspera(string aviso)
     {
         if (contrato == null || contrato.estado != 1) return;
-        string id = contrato.id;
-        long oponenteId = contrato.oponenteId;
-        string oponenteNome = contrato.oponenteNome;
-        Enviar("expirou", id, oponenteId, oponenteNome, null);
+        Enviar("expirou", contrato.id, contrato.oponenteId, contrato.oponenteNome, null);
         contrato.aviso = aviso;
         contrato.pendencia = "";
         contrato.estado = 6;
